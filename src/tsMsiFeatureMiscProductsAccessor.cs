@@ -179,8 +179,9 @@ namespace tsMsiActivationAccessor
 			{
 				returnCode = BuildMiscProductInfoFromMsiDatabase(hInstall, strMsiFileName, productInfo, logFileWriter );
 				// Creates the target folder so serialization can write a file the first time; a
-				// bare file name with no folder part makes this throw.
-				Directory.CreateDirectory(Path.GetDirectoryName(strXmlFileName));
+				// bare file name has no folder part to create.
+				if(Path.GetDirectoryName(strXmlFileName) != string.Empty)
+					Directory.CreateDirectory(Path.GetDirectoryName(strXmlFileName));
 				productInfo.Serialize(strXmlFileName);
 			}
 			catch(Exception e)

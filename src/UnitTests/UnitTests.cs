@@ -45,8 +45,8 @@ namespace tsMsiActivationAccessor.UnitTests
 		}
 
 		/// <summary>
-		/// Compares line by line and stops at the end of the first file; a shorter second file or
-		/// extra lines in either one do not fail the comparison.
+		/// Compares line by line, reading both files on each pass; the files must also end
+		/// together, so a shorter or longer second file fails the comparison.
 		/// </summary>
 		public void Compare(string _file1, string _file2)
 		{
@@ -55,11 +55,13 @@ namespace tsMsiActivationAccessor.UnitTests
 			StreamReader sr1 = new StreamReader(_file1);
 			StreamReader sr2 = new StreamReader(_file2);
 			while ((lineSav = sr1.ReadLine()) != null
-				&& (line = sr2.ReadLine()) != null)
+				& (line = sr2.ReadLine()) != null)
 			{
 				if (lineSav != line)
 					throw new Exception(string.Format("{0} and {1} are NOT the same!", _file1, _file2));
 			}
+			if (lineSav != line)
+				throw new Exception(string.Format("{0} and {1} are NOT the same!", _file1, _file2));
 			sr1.Close();
 			sr2.Close();
 
