@@ -68,6 +68,16 @@ namespace tsMsiActivationAccessor.UnitTests
 		}
 
 		[NUnit.Framework.Test]
+		public void BuildFromMissingMsiDatabase_Test()
+		{
+			// The installer's failure to open the package is caught and returned as false.
+			if (tsMsiActivationAccessorClass.BuildActivationInfoFromMsiDatabase("Contoso Use Only", "missing.msi", _XmlFile, false, true, null))
+				throw new Exception("BuildActivationInfoFromMsiDatabase returned true for a missing package");
+			if (tsMsiFeatureMiscProductsAccessor.BuildMiscProductInfoFromMsiDatabase(0, "missing.msi", _XmlFileMiscComponent, null))
+				throw new Exception("BuildMiscProductInfoFromMsiDatabase returned true for a missing package");
+		}
+
+		[NUnit.Framework.Test]
 		public void BuildMiscProductsXmlFileFromMsiDatabase_Test()
 		{
 			// A zero install handle leaves bracketed properties in the version file names
