@@ -325,11 +325,18 @@ namespace tsMsiActivationAccessor
 		public static string GetCachedMsi(string strProductCode)
 		{
 			// The length passed by reference allows for a 1000-character path; a longer path is
-			// not retried.
+			// read again with the length msi.dll asks for, and a failure gives an empty string.
 			int bufferSize = 1000;
 			StringBuilder buffer = new StringBuilder(bufferSize);
-			TsMsiApi.MsiGetProductInfo(strProductCode, TsMsiApi.INSTALLPROPERTY_LOCALPACKAGE, buffer, ref bufferSize);
-			return buffer.ToString();
+			uint result = TsMsiApi.MsiGetProductInfo(strProductCode, TsMsiApi.INSTALLPROPERTY_LOCALPACKAGE, buffer, ref bufferSize);
+			if(result == TsMsiApi.ERROR_MORE_DATA)
+			{
+				// The length returned leaves out the terminating null.
+				bufferSize++;
+				buffer = new StringBuilder(bufferSize);
+				result = TsMsiApi.MsiGetProductInfo(strProductCode, TsMsiApi.INSTALLPROPERTY_LOCALPACKAGE, buffer, ref bufferSize);
+			}
+			return (result == 0) ? buffer.ToString() : string.Empty;
 		}
 
 		public static string GetAccountingFolder()

@@ -11,7 +11,7 @@ namespace TsMsiApiAssembly
 	{
 		public const string INSTALLPROPERTY_LOCALPACKAGE = "LocalPackage";
 
-		private const uint ERROR_MORE_DATA = 234;
+		public const uint ERROR_MORE_DATA = 234;
 
 		[DllImport("msi.dll", CharSet=CharSet.Auto)]
 		public static extern uint MsiGetProductInfo(string szProduct, string szProperty, StringBuilder lpValueBuf, ref int pcchValueBuf);

@@ -146,18 +146,30 @@ namespace tsMsiActivationAccessor.UnitTests
 		public void GetCachedMsi_Test()
 		{
 			// The Windows Installer's cache of installed packages.
-			string installerDir = Path.Combine(Environment.GetEnvironmentVariable("WINDIR"), "Installer");
+			string windir = Environment.GetEnvironmentVariable("WINDIR");
+			string installerDir = Path.Combine(windir, "Installer");
 			string cachedMsi = Path.Combine(installerDir, "1a2b3c.msi");
 			Directory.CreateDirectory(installerDir);
 			File.Copy(_MsiFile, cachedMsi, true);
+			// A cache under a folder whose path is longer than the first buffer.
+			string longWindir = windir;
+			for(int i = 0; i < 4; i++)
+				longWindir = Path.Combine(longWindir, new string('w', 250));
+			string longCachedMsi = Path.Combine(Path.Combine(longWindir, "Installer"), "1a2b3c.msi");
+			Directory.CreateDirectory(Path.GetDirectoryName(longCachedMsi));
+			File.Copy(_MsiFile, longCachedMsi, true);
 			try
 			{
 				Assert.AreEqual(cachedMsi, tsMsiActivationAccessorClass.GetCachedMsi(_productCode));
 				Assert.AreEqual(string.Empty, tsMsiActivationAccessorClass.GetCachedMsi("{00000000-0000-0000-0000-000000000000}"));
+				Environment.SetEnvironmentVariable("WINDIR", longWindir);
+				Assert.AreEqual(longCachedMsi, tsMsiActivationAccessorClass.GetCachedMsi(_productCode));
 			}
 			finally
 			{
+				Environment.SetEnvironmentVariable("WINDIR", windir);
 				Directory.Delete(installerDir, true);
+				Directory.Delete(Path.Combine(windir, new string('w', 250)), true);
 			}
 		}
 

@@ -54,16 +54,22 @@ namespace tsMsiActivationAccessor.UnitTests
 			string line;
 			StreamReader sr1 = new StreamReader(_file1);
 			StreamReader sr2 = new StreamReader(_file2);
-			while ((lineSav = sr1.ReadLine()) != null
-				& (line = sr2.ReadLine()) != null)
+			try
 			{
+				while ((lineSav = sr1.ReadLine()) != null
+					& (line = sr2.ReadLine()) != null)
+				{
+					if (lineSav != line)
+						throw new Exception(string.Format("{0} and {1} are NOT the same!", _file1, _file2));
+				}
 				if (lineSav != line)
 					throw new Exception(string.Format("{0} and {1} are NOT the same!", _file1, _file2));
 			}
-			if (lineSav != line)
-				throw new Exception(string.Format("{0} and {1} are NOT the same!", _file1, _file2));
-			sr1.Close();
-			sr2.Close();
+			finally
+			{
+				sr1.Close();
+				sr2.Close();
+			}
 
 		}
 
