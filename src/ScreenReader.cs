@@ -176,8 +176,7 @@ namespace tsMsiActivationAccessor
 		{
 			get
 			{
-				bool b = Directory.Exists(GetScreenFolder());
-				return b;
+				return Directory.Exists(GetScreenFolder());
 			} 
 		}
 
@@ -223,12 +222,11 @@ namespace tsMsiActivationAccessor
 		private string CharArrayToString(char[] chars)
 		{
 			string s = string.Empty;
-			string nullValue = '\0'.ToString();
 			foreach(char c in chars)
 			{
 				s += c;
 			}
-			s = s.Trim(nullValue.ToCharArray());
+			s = s.Trim('\0');
 			return s;
 		}
 

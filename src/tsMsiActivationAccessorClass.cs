@@ -117,12 +117,12 @@ namespace tsMsiActivationAccessor
 					int attribs = record.get_IntegerData(FIELD_FEATUREATTRIBS);
 					// Each attribute bit becomes 0 or 1, e.g. attributes 6 give Visible 1,
 					// EnableActivationCode 1, AlwaysInstall 0.
-					accApp.AlwaysInstall = ((System.Convert.ToInt32(ATTRIB_ALWAYSINSTALL)) & attribs) == 0 ? 0: 1;
-					accApp.Visible =	((System.Convert.ToInt32(ATTRIB_VISIBLE)) & attribs) == 0 ? 0: 1;
-					accApp.EnableActivationCode =	((System.Convert.ToInt32(ATTRIB_ACTCODE)) & attribs) == 0 ? 0: 1;
-					accApp.EnableUses =	((System.Convert.ToInt32(ATTRIB_ACTUSES)) & attribs) == 0 ? 0: 1;
-					accApp.CombineFeatureRequirementsMethod =	((System.Convert.ToInt32(ATTRIB_COMBINEREQS)) & attribs) == 0 ? 0: 1;
-					accApp.PreActivated =	((System.Convert.ToInt32(ATTRIB_PREACTIVATED)) & attribs) == 0 ? 0: 1;
+					accApp.AlwaysInstall = (ATTRIB_ALWAYSINSTALL & attribs) == 0 ? 0: 1;
+					accApp.Visible =	(ATTRIB_VISIBLE & attribs) == 0 ? 0: 1;
+					accApp.EnableActivationCode =	(ATTRIB_ACTCODE & attribs) == 0 ? 0: 1;
+					accApp.EnableUses =	(ATTRIB_ACTUSES & attribs) == 0 ? 0: 1;
+					accApp.CombineFeatureRequirementsMethod =	(ATTRIB_COMBINEREQS & attribs) == 0 ? 0: 1;
+					accApp.PreActivated =	(ATTRIB_PREACTIVATED & attribs) == 0 ? 0: 1;
 
 					if( accApp.AbbrAppName == "OD" )
 					{
@@ -232,8 +232,7 @@ namespace tsMsiActivationAccessor
 					// no activation code found in screen file
 					// Make the application visible (true) like we would from within the UI if it is allowed
 					Trace.WriteLine("Did not find act code");
-					int iVis = (bVisibleIfNotFound) ? 1 : 0;
-					accApp.Visible = iVis;
+					accApp.Visible = (bVisibleIfNotFound) ? 1 : 0;
 				}
 				else
 				{
@@ -277,8 +276,7 @@ namespace tsMsiActivationAccessor
 		public static bool IsAccountingInUpgradeMode()
 		{
 			ScreenReader	scrReader = new ScreenReader();
-			bool bUpMode = scrReader.IsUpgradeMode;
-			return bUpMode;
+			return scrReader.IsUpgradeMode;
 		}
 
 		public static string GetRegistrationNameFromScreenFile()
