@@ -15,7 +15,7 @@ namespace tsMsiActivationAccessor
 	/// </summary>
 	public class tsMsiActivationAccessorClass
 	{
-		private static readonly string PROGID_WINDOWSINSTALLER = "{000C1090-0000-0000-C000-000000000046}";
+		private static readonly string CLSID_WINDOWSINSTALLER = "{000C1090-0000-0000-C000-000000000046}";
 
 		private static readonly string FEATURE_ACTIVATION_QUERY = "SELECT FeatureActivation.Feature_,FeatureActivation.ApplAbbr,FeatureActivation.VersionInfoFile,FeatureActivation.Attributes,FeatureActivation.HardCodedNumUses,Feature.Title,Feature.Display FROM FeatureActivation,Feature WHERE Feature.Feature=FeatureActivation.Feature_ ORDER BY Feature.Display";
 		private static readonly string FEATURE_REQUIREMENTS_QUERY = "SELECT FeatureRequirements.RequiredFeature FROM FeatureRequirements WHERE FeatureRequirements.Feature_=?";
@@ -93,10 +93,10 @@ namespace tsMsiActivationAccessor
 			{
 				config.RegistrationName = strRegistrationName;
 
-				Guid riid = new Guid(PROGID_WINDOWSINSTALLER);
+				Guid riid = new Guid(CLSID_WINDOWSINSTALLER);
 				// The same GUID is used for both class and interface.
-				Guid clsid = new Guid(PROGID_WINDOWSINSTALLER);
-				WindowsInstaller.Installer installerInterface = (WindowsInstaller.Installer)CoCreateInstance( riid, null, CLSCTX.CLSCTX_INPROC_SERVER, clsid );
+				Guid clsid = new Guid(CLSID_WINDOWSINSTALLER);
+				WindowsInstaller.Installer installerInterface = (WindowsInstaller.Installer)CoCreateInstance( clsid, null, CLSCTX.CLSCTX_INPROC_SERVER, riid );
 				WindowsInstaller.Database installerDatabase = installerInterface.OpenDatabase(strMsiFileName, WindowsInstaller.MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly);
 
 				activationView = installerDatabase.OpenView(FEATURE_ACTIVATION_QUERY);

@@ -13,13 +13,13 @@ namespace tsMsiActivationAccessor
 	/// </summary>
 	public class tsMsiFeatureMiscProductsAccessor
 	{
-		private static readonly string PROGID_WINDOWSINSTALLER = "{000C1090-0000-0000-C000-000000000046}";
+		private static readonly string CLSID_WINDOWSINSTALLER = "{000C1090-0000-0000-C000-000000000046}";
 		private static readonly string FEATURE_ALLMISCPRODUCTS_QUERY = "SELECT FeatureMiscProducts.ProductName,FeatureMiscProducts.ProductDescription,FeatureMiscProducts.VersionInfoFile, FeatureMiscProducts.LeaveActiveOnUninstall FROM FeatureMiscProducts";
 
 		private static readonly int FIELD_PRODUCTNAME = 1;
 		private static readonly int FIELD_PRODUCTDESCRIPTION = 2;
 		private static readonly int FIELD_VERSIONINFOFILE = 3;
-		private static readonly int FIELD_LEAVACTIVEONUNINSTALL = 4;
+		private static readonly int FIELD_LEAVEACTIVEONUNINSTALL = 4;
 
 		#region COM Interop to create Installer interface
 			[DllImport("ole32.dll", EntryPoint="CoCreateInstance", ExactSpelling=true, PreserveSig=false, CharSet=CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
@@ -115,9 +115,9 @@ namespace tsMsiActivationAccessor
 
 			try
 			{
-				Guid riid = new Guid(PROGID_WINDOWSINSTALLER);
-				Guid clsid = new Guid(PROGID_WINDOWSINSTALLER);
-				WindowsInstaller.Installer installerInterface = (WindowsInstaller.Installer)CoCreateInstance( riid, null, CLSCTX.CLSCTX_INPROC_SERVER, clsid );
+				Guid riid = new Guid(CLSID_WINDOWSINSTALLER);
+				Guid clsid = new Guid(CLSID_WINDOWSINSTALLER);
+				WindowsInstaller.Installer installerInterface = (WindowsInstaller.Installer)CoCreateInstance( clsid, null, CLSCTX.CLSCTX_INPROC_SERVER, riid );
 				WindowsInstaller.Database installerDatabase = installerInterface.OpenDatabase(strMsiFileName, WindowsInstaller.MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly);
 
 				productView = installerDatabase.OpenView(FEATURE_ALLMISCPRODUCTS_QUERY);
@@ -131,7 +131,7 @@ namespace tsMsiActivationAccessor
 					prod.ProductName = record.get_StringData(FIELD_PRODUCTNAME);
 					prod.ProductDescription = record.get_StringData(FIELD_PRODUCTDESCRIPTION);
 					prod.VersionInfoFile = record.get_StringData(FIELD_VERSIONINFOFILE);
-					string leaveActive = record.get_StringData(FIELD_LEAVACTIVEONUNINSTALL);
+					string leaveActive = record.get_StringData(FIELD_LEAVEACTIVEONUNINSTALL);
 					// The column must read as True or False; any other text throws and ends the
 					// whole read as a failure.
 					prod.LeaveActiveOnUninstall = System.Convert.ToBoolean(leaveActive);

@@ -8,7 +8,7 @@ namespace tsMsiActivationAccessor.UnitTests
 	[NUnit.Framework.TestFixture]
 	public class UnitTests
 	{
-		private string _file1 = "tsMsiActivationAccessorUnitTestBase.xml";
+		private string _XmlFileBase = "tsMsiActivationAccessorUnitTestBase.xml";
 		private string _MsiFile = "tsMsiActivationAccessorUnitTest.msi";
 		private string _XmlFile = "tsMsiActivationAccessorUnitTest.xml";
 		private string _XmlFileWithScreen = "tsMsiActivationAccessorWithScreenFileUnitTest.xml";
@@ -30,7 +30,7 @@ namespace tsMsiActivationAccessor.UnitTests
 				throw new Exception(string.Format("BuildActivationXmlFileFromMsiDatabase returned: {0}", returnCode));
 
 			// compare the files
-			Compare(_file1, _XmlFile);
+			Compare(_XmlFileBase, _XmlFile);
 		}
 
 		[NUnit.Framework.Test]
